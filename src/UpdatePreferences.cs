@@ -13,6 +13,10 @@ public record UpdatePreferences(string? Channel = null, bool NotifyUpdates = fal
     /// 创建默认值。
     /// </summary>
     public UpdatePreferences() : this(Channel: null, NotifyUpdates: false) { }
+
+    public string? Channel { get; set; } = Channel;
+
+    public bool NotifyUpdates { get; set; } = NotifyUpdates;
 }
 
 [JsonSourceGenerationOptions(PropertyNamingPolicy = JsonKnownNamingPolicy.CamelCase)]

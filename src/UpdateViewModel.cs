@@ -39,7 +39,7 @@ public sealed partial class UpdateViewModel : ObservableObject, IDisposable {
     private readonly IUpdater _updater;
     private readonly ILocalizationService _texts;
     private readonly ILogger<UpdateViewModel> _logger;
-    private readonly IDispatcher _dispatcher;
+    private readonly Dispatcher _dispatcher;
     private readonly IRelayCommand[] _commands;
     /// <summary>
     /// Guards _pending, _refreshQueued, _lastState and _lastScheduledRelease, which are touched
@@ -119,7 +119,7 @@ public sealed partial class UpdateViewModel : ObservableObject, IDisposable {
         IUpdater updater,
         ILocalizationService texts,
         ILogger<UpdateViewModel> logger,
-        IDispatcher dispatcher) {
+        Dispatcher dispatcher) {
         _dispatcher = dispatcher;
         _updater = updater;
         _texts = texts;
@@ -187,7 +187,7 @@ public sealed partial class UpdateViewModel : ObservableObject, IDisposable {
         SaveNotificationPreferenceCommand = new AsyncRelayCommand<bool>(
             async (value, ct) => await RunAsync(
                 () => _updater.SetNotificationsEnabledAsync(value, ct)), value => !IsBusy);
-        LoadHistoryCommand = new AsyncRelayCommand(LoadHistoryAsync, CanLoadHistory);
+        LoadHistoryCommand = new AsyncRelayCommand(LoadHistoryAsync, () => CanBrowseHistory);
         // Shares CanApply with ApplyCommand, so scheduling is also blocked while a channel switch
         // awaits confirmation.
         ScheduleOnExitCommand = new AsyncRelayCommand(async () => await RunAsync(
@@ -577,7 +577,7 @@ public sealed partial class UpdateViewModel : ObservableObject, IDisposable {
             // missing target names the channel and uses the required wording only when this
             // install can apply updates.
             if (state.Stage is UpdateStage.Idle
-                && state.Failure is UpdateTargetNotFoundException targetMissing) {
+                && state.Failure is UpdateChannelMissingException targetMissing) {
                 return _texts.FormatText(state.CheckResult?.IsRequired == true && _updater.CanInstallUpdates
                     ? "Updater.TargetMissingRequired" : "Updater.TargetMissing", targetMissing.Channel);
             }

@@ -1,0 +1,10 @@
+namespace Ixvidor.Updater;
+
+public enum UpdateStage {
+    Idle,
+    Checking,
+    Preparing,
+    SwitchingChannel,
+    SavingPreferences,
+    Stopping
+}
