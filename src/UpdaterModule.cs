@@ -23,6 +23,9 @@ public sealed class UpdaterModule : IxvidorModule {
     /// <inheritdoc />
     public override void ConfigureServices(ModuleContext context) {
         UpdaterRegistration.AddServices(context.Services);
+        UpdaterRegistration.AddBackend(context.Services, provider => FeedUpdateBackend.Create(
+                provider.GetRequiredService<Microsoft.Extensions.Configuration.IConfiguration>(),
+                provider.GetService<ISettings<UpdatePreferences>>()));
         // The base JSON resource supplies the default texts, and a separate file overrides them
         // for the zh-CN culture.
         context.Services.AddLocalization<UpdateViewModel>(resources => {

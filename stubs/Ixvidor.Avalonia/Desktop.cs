@@ -53,7 +53,7 @@ public sealed class ApplicationShutdown(IServiceProvider services, IHostApplicat
         if (cancellationToken.IsCancellationRequested || Interlocked.Exchange(ref _requested, 1) != 0) return false;
         var participants = services.GetServices<IApplicationExitParticipant>().ToArray();
         foreach (var participant in participants)
-            exitAction ??= participant.PrepareExit(hasExitAction: false) is { } action ? action : null;
+            if (participant.PrepareExit(hasExitAction: exitAction is not null) is { } action) exitAction ??= action;
         foreach (var participant in participants) participant.CompleteExit(accepted: true);
         if (exitAction is not null) await exitAction.ExecuteAsync();
         lifetime.StopApplication();

@@ -4,7 +4,6 @@
  */
 using System.Text.Json.Serialization;
 using Confio;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 
@@ -36,11 +35,9 @@ public sealed class ModuleBuilder(IServiceCollection services, string settingsDi
     }
 }
 
-public sealed class ModuleContext(IServiceCollection services, IConfiguration configuration)
+public sealed class ModuleContext(IServiceCollection services)
 {
     public IServiceCollection Services { get; } = services;
-
-    public IConfiguration Configuration { get; } = configuration;
 }
 
 public static class ModuleHostExtensions
@@ -53,7 +50,7 @@ public static class ModuleHostExtensions
     {
         var directory = builder.Configuration["Settings:Directory"] ?? Path.Combine(AppContext.BaseDirectory, "settings");
         module.ConfigureModule(new ModuleBuilder(builder.Services, directory));
-        module.ConfigureServices(new ModuleContext(builder.Services, builder.Configuration));
+        module.ConfigureServices(new ModuleContext(builder.Services));
         return builder;
     }
 }
