@@ -8,6 +8,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Logging;
 using Avalonia.Themes.Fluent;
+using Avalonia.Threading;
 using Ixvidor.Avalonia;
 using Ixvidor.Core;
 using Ixvidor.Updater;
@@ -59,6 +60,8 @@ internal sealed class ExampleApp(IServiceProvider services) : Application
         };
         services.GetRequiredService<DesktopActivation>().Attach(window);
         ((IClassicDesktopStyleApplicationLifetime)ApplicationLifetime!).MainWindow = window;
+        // Ctrl+C or SIGTERM stops the host, and the window closes as if the user closed it.
+        services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping.Register(() => Dispatcher.UIThread.Post(window.Close));
         _ = services.GetRequiredService<IHost>().StartAsync();
         base.OnFrameworkInitializationCompleted();
     }
