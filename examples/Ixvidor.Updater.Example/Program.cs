@@ -20,12 +20,15 @@ var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings {
 builder.Services.AddIxvidorDesktop();
 builder.AddModule(new UpdaterModule());
 using var host = builder.Build();
+// The host starts its services here, before Avalonia, so they run off the UI thread.
+host.Start();
 
 AppBuilder.Configure(() => new ExampleApp(host.Services))
     .UsePlatformDetect()
     .LogToTextWriter(Console.Error, LogEventLevel.Warning)
     .StartWithClassicDesktopLifetime(args);
-await host.StopAsync();
+// The UI thread's dispatcher has stopped, so the rest does not resume through its context.
+await host.StopAsync().ConfigureAwait(false);
 
 internal sealed class ExampleApp(IServiceProvider services) : Application
 {
@@ -60,9 +63,12 @@ internal sealed class ExampleApp(IServiceProvider services) : Application
         };
         services.GetRequiredService<DesktopActivation>().Attach(window);
         ((IClassicDesktopStyleApplicationLifetime)ApplicationLifetime!).MainWindow = window;
-        // Ctrl+C or SIGTERM stops the host, and the window closes as if the user closed it.
-        services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping.Register(() => Dispatcher.UIThread.Post(window.Close));
-        _ = services.GetRequiredService<IHost>().StartAsync();
+        // Ctrl+C or SIGTERM stops the host, and the window closes as if the user closed it; a
+        // shutdown already requested closes it once the host has stopped.
+        services.GetRequiredService<IHostApplicationLifetime>().ApplicationStopping.Register(() => Dispatcher.UIThread.Post(() =>
+        {
+            if (!closing) window.Close();
+        }));
         base.OnFrameworkInitializationCompleted();
     }
 }

@@ -3,7 +3,7 @@
  * releases (version, markdown notes, size, publish time, package address relative to the feed,
  * SHA-256 and a required flag). Preparation downloads the package to a temporary file while
  * hashing it, and applying starts the installer with the package, the install folder and, for a
- * restart, this process and the command that starts it again.
+ * restart, this process and the command, with this process's arguments, that starts it again.
  */
 using System.Diagnostics;
 using System.Reflection;
@@ -165,7 +165,7 @@ internal sealed class FeedUpdateBackend(HttpClient http, Uri? feedUri, string cu
 
     /// <summary>
     /// The installer takes: package, install folder, and for a restart the process to wait for and
-    /// the command that starts the app again.
+    /// the command, with its arguments, that starts the app again.
     /// </summary>
     private sealed class PreparedUpdate(string package, string installDirectory, string installerPath) : IPreparedUpdate
     {
@@ -186,6 +186,8 @@ internal sealed class FeedUpdateBackend(HttpClient http, Uri? feedUri, string cu
                 // A host run through the dotnet muxer needs its entry assembly again.
                 if (Path.GetFileNameWithoutExtension(Environment.ProcessPath!) == "dotnet" && Assembly.GetEntryAssembly()?.Location is { Length: > 0 } entry)
                     start.ArgumentList.Add(entry);
+                // The app starts again with the arguments it was started with.
+                foreach (var argument in Environment.GetCommandLineArgs().Skip(1)) start.ArgumentList.Add(argument);
             }
             using var process = Process.Start(start) ?? throw new InvalidOperationException("The installer could not be started.");
             _applied = true;

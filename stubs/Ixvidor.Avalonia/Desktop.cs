@@ -42,7 +42,8 @@ public interface IDesktopActivation
 
 /// <summary>
 /// Accepts the first shutdown request: asks each participant, runs the exit action, then stops the
-/// host and shuts the Avalonia desktop lifetime down. Later requests are declined.
+/// host and, once it has stopped, shuts the Avalonia desktop lifetime down. Later requests are
+/// declined.
 /// </summary>
 public sealed class ApplicationShutdown(IServiceProvider services, IHostApplicationLifetime lifetime) : IApplicationShutdown
 {
@@ -57,8 +58,11 @@ public sealed class ApplicationShutdown(IServiceProvider services, IHostApplicat
         foreach (var participant in participants) participant.CompleteExit(accepted: true);
         if (exitAction is not null) await exitAction.ExecuteAsync();
         lifetime.StopApplication();
+        // The host's services stop while the dispatcher still runs, since their work may resume on
+        // it; the desktop shuts down once they have stopped.
+        var stopped = services.GetRequiredService<IHost>().StopAsync();
         if (Application.Current?.ApplicationLifetime is IClassicDesktopStyleApplicationLifetime desktop)
-            Dispatcher.UIThread.Post(() => desktop.Shutdown());
+            _ = stopped.ContinueWith(_ => Dispatcher.UIThread.Post(() => desktop.Shutdown()), TaskScheduler.Default);
         return true;
     }
 }

@@ -166,7 +166,7 @@ internal sealed class FeedServer : IDisposable
 /// </summary>
 internal sealed class TestApplication : IAsyncDisposable
 {
-    public TestApplication(FeedServer feed, string currentVersion = "1.0.0", string? settingsDirectory = null, string? channel = null)
+    public TestApplication(FeedServer feed, string currentVersion = "1.0.0", string? settingsDirectory = null, string? channel = null, string? installer = null)
     {
         SettingsDirectory = settingsDirectory ?? Directory.CreateTempSubdirectory("ixvidor-settings-").FullName;
         var builder = Microsoft.Extensions.Hosting.Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { DisableDefaults = true });
@@ -176,6 +176,7 @@ internal sealed class TestApplication : IAsyncDisposable
             ["Updater:CurrentVersion"] = currentVersion,
             ["Updater:Channel"] = channel,
             ["Updater:InstallDirectory"] = InstallDirectory,
+            ["Updater:Installer"] = installer,
             ["Settings:Directory"] = SettingsDirectory,
         });
         builder.Services.AddIxvidorDesktop();

@@ -84,6 +84,27 @@ public sealed class UpdaterServiceTests : IDisposable
     }
 
     [Fact]
+    public async Task Installing_with_a_restart_hands_the_installer_this_process_and_its_arguments()
+    {
+        // A stand-in installer that records the arguments it is given.
+        var folder = Directory.CreateTempSubdirectory("ixvidor-installer-").FullName;
+        var installer = Path.Combine(folder, "installer.sh");
+        var record = Path.Combine(folder, "arguments.txt");
+        File.WriteAllText(installer, $"#!/bin/sh\nprintf '%s\\n' \"$@\" > '{record}.tmp' && mv '{record}.tmp' '{record}'\n");
+        File.SetUnixFileMode(installer, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        await using var app = new TestApplication(_feed, installer: installer);
+        var release = (await app.Updater.CheckAsync(Ct)).Update!;
+        Assert.True(await app.Updater.RequestInstallAsync(release, restart: true, Ct));
+        await TestApplication.Until(() => File.Exists(record));
+
+        string[] own = [.. Environment.GetCommandLineArgs().Skip(1)];
+        var arguments = File.ReadAllLines(record);
+        Assert.Equal([app.InstallDirectory, Environment.ProcessId.ToString(), Environment.ProcessPath!], arguments[1..4]);
+        Assert.NotEmpty(own);
+        Assert.Equal(own, arguments[^own.Length..]);
+    }
+
+    [Fact]
     public async Task A_scheduled_install_can_be_cancelled_and_otherwise_runs_at_exit()
     {
         await using var app = new TestApplication(_feed);
