@@ -301,7 +301,7 @@ internal sealed class UpdaterService : IUpdater, INotifyPropertyChanged, IHosted
         finally { _backendAccess.Release(); }
         // Links the offered release to the result that produced it; VerifyRelease requires this
         // link before the release can be prepared or installed.
-        if (result.Latest is { } candidate) candidate.CheckResult = result;
+        if (result.Update is { } candidate) candidate.CheckResult = result;
         Prepared? invalidated = null;
         await AcceptAsync(operation, () =>
         {
