@@ -8,7 +8,6 @@ using Microsoft.Extensions.DependencyInjection.Extensions;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Ixvidor.Avalonia;
-using Ixvidor.Updater.Internal;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
@@ -28,7 +27,7 @@ internal static class UpdaterRegistration
 			provider.GetService<Confio.ISettings<UpdatePreferences>>(),
 			provider.GetService<IDesktopActivation>() is { } activation ? activation.WaitForReadyAsync : null,
 			provider.GetService<TimeProvider>(),
-			provider.GetService<Microsoft.Extensions.Logging.ILogger<UpdaterService>>()));
+			provider.GetService<ILogger<UpdaterService>>()));
 		services.AddSingleton<UpdaterLifetime>();
 		// Resolves the existing singleton instead of constructing a second adapter.
 		services.AddHostedService(provider => provider.GetRequiredService<UpdaterLifetime>());
