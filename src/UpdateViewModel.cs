@@ -649,8 +649,7 @@ public sealed partial class UpdateViewModel : ObservableObject, IDisposable {
             // no further loads are attempted.
             _historyUnsupported = page is null;
             if (page is not null) {
-                _history = (IReadOnlyList<UpdateHistoryItem>)
-                    [.. _history, .. page.Items];
+                _history = [.. _history, .. page.Items];
             }
             // A missing next offset ends paging, which turns ShowHistoryAction off and can make
             // IsHistoryEmpty true.
